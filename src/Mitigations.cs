@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.Runtime.InteropServices;
+using System.Security.AccessControl;
+using System.Security.Principal;
 using System.Text;
 
 public class Mitigations
@@ -128,8 +130,24 @@ public class Mitigations
         return ppi;
     }
 
+    /// <summary>
+    /// Sets a protected DACL on this process: SYSTEM gets all access, the current user only
+    /// query, synchronize and terminate.
+    /// </summary>
     public static bool HardenProcess()
     {
-        return true;
+        RawAcl dacl = new RawAcl(GenericAcl.AclRevision, 2);
+        dacl.InsertAce(0, new CommonAce(AceFlags.None, AceQualifier.AccessAllowed, (int)ProcessAccessRights.PROCESS_ALL_ACCESS,
+            new SecurityIdentifier(WellKnownSidType.LocalSystemSid, null), false, null));
+        dacl.InsertAce(1, new CommonAce(AceFlags.None, AceQualifier.AccessAllowed,
+            (int)(ProcessAccessRights.PROCESS_QUERY_LIMITED_INFORMATION | ProcessAccessRights.SYNCHRONIZE | ProcessAccessRights.PROCESS_TERMINATE),
+            WindowsIdentity.GetCurrent().User, false, null));
+
+        RawSecurityDescriptor securityDescriptor = new RawSecurityDescriptor(
+            ControlFlags.DiscretionaryAclPresent | ControlFlags.DiscretionaryAclProtected, null, null, null, dacl);
+        byte[] rawSecurityDescriptor = new byte[securityDescriptor.BinaryLength];
+        securityDescriptor.GetBinaryForm(rawSecurityDescriptor, 0);
+
+        return SetKernelObjectSecurity(GetCurrentProcess(), DACL_SECURITY_INFORMATION | PROTECTED_DACL_SECURITY_INFORMATION, rawSecurityDescriptor);
     }
 }

@@ -200,9 +200,21 @@ public class SignatureVerification
         return returnValue;
     }
 
+    /// <summary>
+    /// Registers MyLdrDllNotification with the loader through ntdll's LdrRegisterDllNotification;
+    /// UnregisterDllNotification undoes it.
+    /// </summary>
     public static void RegisterForLdrDllNotification()
     {
+        WindowsPath = Environment.GetFolderPath(Environment.SpecialFolder.Windows);
+        ntDll = LoadLibraryEx("ntdll.dll", IntPtr.Zero, LOAD_LIBRARY_SEARCH_SYSTEM32);
 
+        LDR_REGISTER_DLL_NOTIFICATION LdrRegisterDllNotification = Marshal.GetDelegateForFunctionPointer<LDR_REGISTER_DLL_NOTIFICATION>(
+            GetProcAddress(ntDll, "LdrRegisterDllNotification"));
+        LdrUnregisterDllNotif = Marshal.GetDelegateForFunctionPointer<LDR_UNREGISTER_DLL_NOTIFICATION>(
+            GetProcAddress(ntDll, "LdrUnregisterDllNotification"));
+
+        LdrRegisterDllNotification(0, ldrDllNotification, IntPtr.Zero, out ldrdllNotifCookie);
     }
 
     static private void MyLdrDllNotification(UInt32 NotificationReason, ref LDR_DLL_NOTIFICATION_DATA NotificationData, IntPtr Context)
@@ -266,6 +278,10 @@ public class SignatureVerification
     private static IntPtr ntDll = IntPtr.Zero;
     private static LDR_UNREGISTER_DLL_NOTIFICATION LdrUnregisterDllNotif = null;
     private static IntPtr ldrdllNotifCookie = IntPtr.Zero;
+    /// <summary>
+    /// Held here so that the delegate is not collected while ntdll holds it.
+    /// </summary>
+    private static LDR_DLL_NOTIFICATION_FUNCTION ldrDllNotification = MyLdrDllNotification;
 
     static string WindowsPath = "";
     static string ModuleToCheck = "";

@@ -16,6 +16,9 @@ namespace SinaWeiboWrapper
         {
             try
             {
+                Mitigations.HardenProcess();
+                SignatureVerification.RegisterForLdrDllNotification();
+
                 string type = null, job = null;
                 
                 CommandArgs parsedArgs = CommandLine.Parse(args);
@@ -57,6 +60,8 @@ namespace SinaWeiboWrapper
             {
                 Console.WriteLine(e.Message);
             }
+
+            SignatureVerification.UnregisterDllNotification();
         }
 
         static private bool SinaWeiboImagePost(string jobID)
