@@ -40,7 +40,7 @@ namespace WeiboStub
                 if (string.IsNullOrEmpty(form["access_token"]))
                 {
                     Console.WriteLine($"{context.Request.Path} refused: no access token");
-                    await Error(403, 21301, "auth faild!").ExecuteAsync(context);
+                    await Error(403, 21301, "auth failed").ExecuteAsync(context);
                     return;
                 }
                 await next(context);
