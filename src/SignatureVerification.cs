@@ -193,8 +193,9 @@ public class SignatureVerification
         wvtData.dwStateAction = WTD_STATEACTION_CLOSE;
         result = WinVerifyTrust(IntPtr.Zero, ref guidAction, ref wvtData);
 
-        // pFile is freed only after both calls, because wvtData.pFile points into it until the
-        // close call has returned.
+        // pFile, and the path string that StructureToPtr copied into it, are freed only after both
+        // calls, because wvtData.pFile points into it until the close call has returned.
+        Marshal.DestroyStructure(pFile, typeof(WINTRUST_FILE_INFO));
         Marshal.FreeHGlobal(pFile);
 
         return returnValue;

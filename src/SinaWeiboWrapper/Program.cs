@@ -97,7 +97,8 @@ namespace SinaWeiboWrapper
                 // one CHATSTRUCT.
                 Int32 dwSizeofPacket = System.Runtime.InteropServices.Marshal.SizeOf(typeof(DVRShared.CHATCOPYSTRUCT)) +
                     (copyStruct.NumOfChats * System.Runtime.InteropServices.Marshal.SizeOf(typeof(DVRShared.CHATSTRUCT)));
-                // This buffer is never freed inside the loop, so each pass allocates another one.
+                // The buffer is freed once SendMessage has returned, since the host copies the data
+                // before it replies.
                 IntPtr pszCopyStruct = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(dwSizeofPacket);
                 System.Runtime.InteropServices.Marshal.StructureToPtr(copyStruct, pszCopyStruct, false);
 
@@ -106,6 +107,7 @@ namespace SinaWeiboWrapper
                 cpsSetChat.cbData = (Int32)dwSizeofPacket;
                 cpsSetChat.lpData = pszCopyStruct;
                 IntPtr result = DVRShared.SendMessageCopyDataToDVR((IntPtr)33936, cpsSetChat);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pszCopyStruct);
                 // A nonzero reply from the host ends the loop; a zero reply keeps the reports
                 // going.
                 if (result != (IntPtr)0)
