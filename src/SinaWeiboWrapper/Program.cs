@@ -44,7 +44,7 @@ namespace SinaWeiboWrapper
                     {
                         // This message is sent to the host only when the stream connection was
                         // obtained.
-                        DVRShared.SendMessageToDVR(33928, (IntPtr)DVRShared.Channel.CH_WEIBO, (IntPtr)0);
+                        DVRShared.SendMessageToDVR(33928, (IntPtr)DVRShared.Channel.CH_WEIBO, IntPtr.Zero);
                     }
                 }
                 else if ("delete_stream_connection" == type)
@@ -103,14 +103,14 @@ namespace SinaWeiboWrapper
                 System.Runtime.InteropServices.Marshal.StructureToPtr(copyStruct, pszCopyStruct, false);
 
                 DVRShared.COPYDATASTRUCT cpsSetChat = new DVRShared.COPYDATASTRUCT();
-                cpsSetChat.dwData = (IntPtr)0;
-                cpsSetChat.cbData = (Int32)dwSizeofPacket;
+                cpsSetChat.dwData = IntPtr.Zero;
+                cpsSetChat.cbData = dwSizeofPacket;
                 cpsSetChat.lpData = pszCopyStruct;
                 IntPtr result = DVRShared.SendMessageCopyDataToDVR((IntPtr)33936, cpsSetChat);
                 System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pszCopyStruct);
                 // A nonzero reply from the host ends the loop; a zero reply keeps the reports
                 // going.
-                if (result != (IntPtr)0)
+                if (result != IntPtr.Zero)
                 {
                     bExiting = true;
                 }
