@@ -99,15 +99,15 @@ namespace SinaWeiboWrapper
                     (copyStruct.NumOfChats * System.Runtime.InteropServices.Marshal.SizeOf(typeof(DVRShared.CHATSTRUCT)));
                 // The buffer is freed once SendMessage has returned, since the host copies the data
                 // before it replies.
-                IntPtr pszCopyStruct = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(dwSizeofPacket);
-                System.Runtime.InteropServices.Marshal.StructureToPtr(copyStruct, pszCopyStruct, false);
+                IntPtr pCopyStruct = System.Runtime.InteropServices.Marshal.AllocCoTaskMem(dwSizeofPacket);
+                System.Runtime.InteropServices.Marshal.StructureToPtr(copyStruct, pCopyStruct, false);
 
                 DVRShared.COPYDATASTRUCT cpsSetChat = new DVRShared.COPYDATASTRUCT();
                 cpsSetChat.dwData = IntPtr.Zero;
                 cpsSetChat.cbData = dwSizeofPacket;
-                cpsSetChat.lpData = pszCopyStruct;
+                cpsSetChat.lpData = pCopyStruct;
                 IntPtr result = DVRShared.SendMessageCopyDataToDVR((IntPtr)33936, cpsSetChat);
-                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pszCopyStruct);
+                System.Runtime.InteropServices.Marshal.FreeCoTaskMem(pCopyStruct);
                 // A nonzero reply from the host ends the loop; a zero reply keeps the reports
                 // going.
                 if (result != IntPtr.Zero)
