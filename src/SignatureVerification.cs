@@ -229,9 +229,7 @@ public class SignatureVerification
             // Length 40 gives 20 UTF-16 characters.
             string path = Marshal.PtrToStringUni(us.Buffer, us.Length / 2);
 
-            bool bNeedToVerify = ShouldVerifySignature(path);
-
-            if (bNeedToVerify)
+            if (ShouldVerifySignature(path))
             {
                 ModuleToCheck = path;
                 // ModuleToCheckLength keeps the byte length, not the character count.
